@@ -1,0 +1,9 @@
+using System;
+
+namespace ZenteRa.Lib.Model.Attributes
+{
+    public abstract class BaseAttribute: Attribute
+    {
+        public virtual string Name { get; set; }
+    }
+}

@@ -1,0 +1,8 @@
+namespace ZenteRa.Lib.Model.Attributes
+{
+    public class TypeAttribute: BaseAttribute
+    {
+        
+    }
+
+}

@@ -1,0 +1,6 @@
+namespace ZenteRa.Lib.Providers
+{
+    public class ApiDataProvider
+    {
+    }
+}
