@@ -410,7 +410,7 @@ namespace ZenteRa.Lib
 
             System.IO.File.WriteAllBytes(path, buffer);
 
-            Process.Start(path);
+            Process.Start(new ProcessStartInfo(path) { UseShellExecute = true });
         }
 
         public String GetPrintUrl(String name, Dictionary<string, object> values)
@@ -427,7 +427,7 @@ namespace ZenteRa.Lib
         }
 
         #region Общие методы
-        static bool IsValidMD5(String md5)
+        public static bool IsValidMD5(String md5)
         {
             if (md5 == null || md5.Length != 32)
                 return false;

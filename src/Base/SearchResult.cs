@@ -1,6 +1,7 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Linq;
 
 namespace ZenteRa.Lib.Base
 {
@@ -9,6 +10,15 @@ namespace ZenteRa.Lib.Base
     /// </summary>
     public class SearchResult<T>
     {
+        public SearchResult(IEnumerable<T> items, uint totalCount, TimeSpan searchTimeDB, TimeSpan searchTimeServer)
+        {
+            Items = items;
+            Count = (uint)items.Count();
+            TotalCount = totalCount;
+            SearchTimeDB = searchTimeDB;
+            SearchTimeServer = searchTimeServer;
+        }
+
         public uint Count {
             get;
         }
