@@ -61,3 +61,36 @@ CREATE TABLE config_double (id_object INT UNSIGNED NOT NULL, id_property INT UNS
   FOREIGN KEY (id_object) REFERENCES config_object (id_object) ON DELETE CASCADE, FOREIGN KEY (id_property) REFERENCES system_property (id_property) ON DELETE CASCADE) DEFAULT CHARSET=utf8mb4;
 CREATE TABLE config_datetime (id_object INT UNSIGNED NOT NULL, id_property INT UNSIGNED NOT NULL, value DATETIME NULL, PRIMARY KEY (id_object, id_property),
   FOREIGN KEY (id_object) REFERENCES config_object (id_object) ON DELETE CASCADE, FOREIGN KEY (id_property) REFERENCES system_property (id_property) ON DELETE CASCADE) DEFAULT CHARSET=utf8mb4;
+
+-- Конфигурация Базовая: типы и свойства, в которые BaseDataClient пишет платежи и переводы
+INSERT INTO system_type (name, hash) VALUES
+  ('Контрагент', 'Kntrg'),
+  ('ВнутреннийПеревод', 'VnPer'),
+  ('ОперацияБухгалтерскийИНалоговыйУчет', 'OpBNU'),
+  ('ПриходныйКассовыйОрдер', 'PrKOr'),
+  ('РасходныйКассовыйОрдер', 'RsKOr'),
+  ('ПлатежноеПоручениеВходящее', 'PPVho'),
+  ('ПлатежноеПоручениеИсходящее', 'PPIsh'),
+  ('ЦифровойПлатеж', 'CfPlt');
+
+INSERT INTO system_property (name, value_table, dotnet_type) VALUES
+  ('ДатаСоздания', 'datetime', 'System.DateTime'),
+  ('НазваниеСчета', 'string', 'System.String'),
+  ('СсылкаНаОрганизацию', 'int', 'System.UInt32'),
+  ('СтатусПлатежа', 'string', 'System.String'),
+  ('ДатаПлатежа', 'datetime', 'System.DateTime'),
+  ('СсылкаНаКонтрагента', 'int', 'System.UInt32'),
+  ('СсылкаНаДоговор', 'int', 'System.UInt32'),
+  ('СсылкаНаПлатеж', 'int', 'System.UInt32'),
+  ('СтатьяДвиженияДенежныхСредств', 'string', 'System.String'),
+  ('Название', 'string', 'System.String'),
+  ('СуммаПлатежа', 'double', 'System.Double'),
+  ('СуммаПриход', 'double', 'System.Double'),
+  ('СуммаРасход', 'double', 'System.Double'),
+  ('НаправлениеПлатежа', 'string', 'System.String'),
+  ('СпособОплаты', 'string', 'System.String'),
+  ('СуммаОстатокНаСчете', 'double', 'System.Double'),
+  ('РедакторОбъекта', 'string', 'System.String'),
+  ('СтавкаНдс', 'string', 'System.String'),
+  ('СуммаНдс', 'double', 'System.Double'),
+  ('ОтражатьВНалоговомУчете', 'int', 'System.Boolean');
