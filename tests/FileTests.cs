@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Net.Http;
 using System.Text;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace ZenteRa.Tests
@@ -40,7 +41,7 @@ namespace ZenteRa.Tests
         }
 
         [Fact]
-        public void TemplateIsPrintedAndSigned()
+        public async Task TemplateIsPrintedAndSigned()
         {
             Environment.SetEnvironmentVariable("PATH", Path.GetFullPath("../../../../stubs") + ":" + Environment.GetEnvironmentVariable("PATH"));
             var name = Write(".txt", Encoding.UTF8.GetBytes("Счёт № {Номер} от {Дата}"));
@@ -55,8 +56,8 @@ namespace ZenteRa.Tests
 
             using (var http = new HttpClient())
             {
-                Assert.Equal("Счёт № 8 от 17.12.2026", http.GetStringAsync(url).Result);
-                Assert.False(http.GetAsync(url.Substring(0, url.Length - 3) + "abc").Result.IsSuccessStatusCode);
+                Assert.Equal("Счёт № 8 от 17.12.2026", await http.GetStringAsync(url));
+                Assert.False((await http.GetAsync(url.Substring(0, url.Length - 3) + "abc")).IsSuccessStatusCode);
             }
         }
     }
