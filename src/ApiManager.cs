@@ -276,7 +276,7 @@ namespace ZenteRa.Lib
         {
             Request(_server, "InsertUser", new Dictionary<string, object>
             {
-                { "token", _token }, { "login", login  }, { "password", password }, { "permissions_data", permissions_data }, { "permissions_config", permissions_config }, { "allowed_ip", allowed_ip }
+                { "token", _token }, { "login", login  }, { "password", IsValidMD5(password) ? password : CalculateMD5Hash(password) }, { "permissions_data", permissions_data }, { "permissions_config", permissions_config }, { "allowed_ip", allowed_ip }
             });
         }
 
@@ -284,7 +284,7 @@ namespace ZenteRa.Lib
         {
             Request(_server, "UpdateUser", new Dictionary<string, object>
             {
-                { "token", _token }, { "login_old", login_old }, { "login_new", login_new }, { "password", password }, { "permissions_data", permissions_data }, { "permissions_config", permissions_config }, { "allowed_ip", allowed_ip }
+                { "token", _token }, { "login_old", login_old }, { "login_new", login_new }, { "password", IsValidMD5(password) ? password : CalculateMD5Hash(password) }, { "permissions_data", permissions_data }, { "permissions_config", permissions_config }, { "allowed_ip", allowed_ip }
             });
         }
 
@@ -396,6 +396,7 @@ namespace ZenteRa.Lib
         {
             string filename;
 
+            values = new Dictionary<string, object>(values);
             values.Add("token", _token);
             values.Add("name", name);
 
@@ -415,6 +416,7 @@ namespace ZenteRa.Lib
 
         public String GetPrintUrl(String name, Dictionary<string, object> values)
         {
+            values = new Dictionary<string, object>(values);
             values.Add("token", _token);
             values.Add("name", name);
 
@@ -448,7 +450,7 @@ namespace ZenteRa.Lib
 
         {
             MD5 md5 = MD5.Create();
-            byte[] inputBytes = Encoding.ASCII.GetBytes(input);
+            byte[] inputBytes = Encoding.UTF8.GetBytes(input);
             byte[] hash = md5.ComputeHash(inputBytes);
             StringBuilder sb = new StringBuilder();
             for (int i = 0; i < hash.Length; i++)
@@ -488,13 +490,16 @@ namespace ZenteRa.Lib
 
             try
             {
-                HttpWebResponse response = (HttpWebResponse)request.GetResponse();
-                return new StreamReader(response.GetResponseStream()).ReadToEnd();
+                using (HttpWebResponse response = (HttpWebResponse)request.GetResponse())
+                using (StreamReader reader = new StreamReader(response.GetResponseStream()))
+                    return reader.ReadToEnd();
             }
             catch (WebException webException)
             {
                 if (webException.Response != null)
-                    throw new Exception(new StreamReader(((HttpWebResponse)webException.Response).GetResponseStream()).ReadToEnd().Replace("\"", String.Empty));
+                    using (WebResponse response = webException.Response)
+                    using (StreamReader reader = new StreamReader(response.GetResponseStream()))
+                        throw new Exception(reader.ReadToEnd().Replace("\"", String.Empty));
                 else throw webException;
             }
         }
@@ -516,13 +521,16 @@ namespace ZenteRa.Lib
 
             try
             {
-                HttpWebResponse response = (HttpWebResponse)request.GetResponse();
-                return new StreamReader(response.GetResponseStream()).ReadToEnd();
+                using (HttpWebResponse response = (HttpWebResponse)request.GetResponse())
+                using (StreamReader reader = new StreamReader(response.GetResponseStream()))
+                    return reader.ReadToEnd();
             }
             catch (WebException webException)
             {
                 if (webException.Response != null)
-                    throw new Exception(new StreamReader(((HttpWebResponse)webException.Response).GetResponseStream()).ReadToEnd().Replace("\"", String.Empty));
+                    using (WebResponse response = webException.Response)
+                    using (StreamReader reader = new StreamReader(response.GetResponseStream()))
+                        throw new Exception(reader.ReadToEnd().Replace("\"", String.Empty));
                 else throw webException;
             }
         }
@@ -555,7 +563,9 @@ namespace ZenteRa.Lib
             catch (WebException webException)
             {
                 if (webException.Response != null)
-                    throw new Exception(new StreamReader(((HttpWebResponse)webException.Response).GetResponseStream()).ReadToEnd().Replace("\"", String.Empty));
+                    using (WebResponse response = webException.Response)
+                    using (StreamReader reader = new StreamReader(response.GetResponseStream()))
+                        throw new Exception(reader.ReadToEnd().Replace("\"", String.Empty));
                 else throw webException;
             }
         }
@@ -640,7 +650,9 @@ namespace ZenteRa.Lib
             catch (WebException webException)
             {
                 if (webException.Response != null)
-                    throw new Exception(new StreamReader(((HttpWebResponse)webException.Response).GetResponseStream()).ReadToEnd().Replace("\"", String.Empty));
+                    using (WebResponse response = webException.Response)
+                    using (StreamReader reader = new StreamReader(response.GetResponseStream()))
+                        throw new Exception(reader.ReadToEnd().Replace("\"", String.Empty));
                 else throw webException;
             }
             #endregion
@@ -674,7 +686,9 @@ namespace ZenteRa.Lib
             catch (WebException webException)
             {
                 if (webException.Response != null)
-                    throw new Exception(new StreamReader(((HttpWebResponse)webException.Response).GetResponseStream()).ReadToEnd().Replace("\"", String.Empty));
+                    using (WebResponse response = webException.Response)
+                    using (StreamReader reader = new StreamReader(response.GetResponseStream()))
+                        throw new Exception(reader.ReadToEnd().Replace("\"", String.Empty));
                 else throw webException;
             }
         }

@@ -1,6 +1,7 @@
 using Newtonsoft.Json.Linq;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -57,11 +58,11 @@ namespace ZenteRa.Lib
                         value = Encoding.Unicode.GetBytes(value.ToString());
                     }
 
-            // for double parse, it should replace '.' with ','
+            // for double parse, both '.' and ',' are read as the decimal separator, whatever the culture
             if(typeof(T) == typeof(Double))
                 if (value.GetType() == typeof(String))
                 {
-                    value = value.ToString().Replace('.', ',');
+                    value = Double.Parse(value.ToString().Replace(',', '.'), CultureInfo.InvariantCulture);
                 }
 
             return (T)Convert.ChangeType(value, typeof(T));

@@ -66,8 +66,9 @@ namespace ZenteRa.Tests
 
             var found = Payments(ids[0], q =>
             {
-                q.AddProperty("СсылкаНаКонтрагента/Название", "СуммаПлатежа");
+                q.AddProperty("СсылкаНаКонтрагента/Название", "СуммаПлатежа", "СсылкаНаКонтрагента/id_parent");
                 q.AddConditionItem(Union.None, "СсылкаНаКонтрагента/Название", Operator.Equal, "O'Brien");
+                q.AddConditionItem(Union.And, "СсылкаНаКонтрагента/id_parent", Operator.Equal, ids[0]);
                 var either = q.AddConditionCollection(Union.And);
                 either.AddConditionItem(Union.None, "СуммаПлатежа", Operator.More, 60);
                 either.AddConditionItem(Union.Or, "ДатаПлатежа", Operator.MoreOrEqual, new DateTime(2026, 3, 1));
@@ -75,6 +76,7 @@ namespace ZenteRa.Tests
 
             Assert.Equal(ids[3], found.ResultItem(0).Value<uint>("id_object"));
             Assert.Equal("O'Brien", found.ResultItem(0).Value<string>("СсылкаНаКонтрагента/Название"));
+            Assert.Equal(ids[0], found.ResultItem(0).Value<uint>("СсылкаНаКонтрагента/id_parent"));
             Assert.Equal(1ul, found.ResultTotalCount());
 
             var page = Payments(ids[0], q =>

@@ -107,6 +107,8 @@ namespace ZenteRa.Tests
         public void WebDataClientAndServiceWorkFromAppSettings()
         {
             _client.InsertUser("web", "web", Permissions.ReadWriteDelete, Permissions.Read, null);
+            Environment.SetEnvironmentVariable("TZ", "Etc/GMT-3");
+            TimeZoneInfo.ClearCachedData();
             ConfigurationManager.AppSettings["server"] = _server.Server;
             ConfigurationManager.AppSettings["domain"] = _server.Domain;
             ConfigurationManager.AppSettings["login"] = "web";
@@ -124,6 +126,9 @@ namespace ZenteRa.Tests
 
             Assert.Contains(service.List(), c => c.Id == id && c.Name == "Из настроек");
             Assert.Equal("Из настроек", service.One(id).Name);
+            Assert.Throws<Exception>(() => new WebDataClient(_server.Server, _server.Domain, "nobody", "nobody"));
+            Environment.SetEnvironmentVariable("TZ", null);
+            TimeZoneInfo.ClearCachedData();
         }
     }
 }

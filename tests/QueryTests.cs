@@ -3,6 +3,7 @@ using ZenteRa.Lib;
 using ZenteRa.Lib.Query;
 using ZenteRa.Lib.Query.Enums;
 using System;
+using System.Globalization;
 using System.Text.RegularExpressions;
 using Xunit;
 
@@ -31,6 +32,30 @@ namespace ZenteRa.Tests
             Assert.Equal(json, JsonConvert.SerializeObject(read));
             Assert.Contains("AND (`Название`.value = ''O\\\\''Brien'' Or `ДатаПлатежа`.value >= ''2026-01-02 03:04:05'' And (`СуммаПлатежа`.value > 100 Or o.id_parent IS NULL))", read.Sql);
             Assert.Equal(4, read.Conditions.ConditionItemCount());
+        }
+
+        [Fact]
+        public void NumbersReadAndWriteAlikeInEveryCulture()
+        {
+            var culture = CultureInfo.CurrentCulture;
+            var comma = (CultureInfo)CultureInfo.InvariantCulture.Clone();
+            comma.NumberFormat.NumberDecimalSeparator = ",";
+            var query = new QueryItem("Контрагент", new[] { "СуммаПлатежа" });
+            query.AddConditionItem(Union.None, "СуммаПлатежа", Operator.More, 100.5);
+
+            try
+            {
+                CultureInfo.CurrentCulture = CultureInfo.InvariantCulture;
+                Assert.Equal(1.5, "1.5".To<double>());
+
+                CultureInfo.CurrentCulture = comma;
+                Assert.Equal(1.5, "1,5".To<double>());
+                Assert.Contains("(`СуммаПлатежа`.value > 100.5)", query.Sql);
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
         }
 
         [Fact]

@@ -1,7 +1,12 @@
 using ZenteRa.Lib;
+using ZenteRa.Lib.Client;
 using ZenteRa.Lib.Providers;
 using System;
+using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace ZenteRa.Tests
@@ -34,6 +39,11 @@ namespace ZenteRa.Tests
             Assert.Equal("Неверный логин или пароль!", Assert.Throws<Exception>(() => ApiManager.GetToken(_server.Server, _server.Domain, "admin", "wrong")).Message);
             Assert.Throws<Exception>(() => ApiManager.GetLogin(_server.Server, token.Substring(0, token.Length - 2)));
             Assert.Contains("expired", Assert.Throws<Exception>(() => ApiManager.GetLogin(_server.Server, expired)).Message);
+
+            ServerFixture.Sql("INSERT INTO " + _server.Domain + ".system_user VALUES ('ольга', MD5('пароль'), 1, 1, NULL)");
+
+            Assert.Equal("ольга", ApiManager.GetLogin(_server.Server, ApiManager.GetToken(_server.Server, _server.Domain, "ольга", "пароль")));
+            Assert.Throws<Exception>(() => ApiManager.GetToken(_server.Server, _server.Domain, "ольга", "секрет"));
         }
 
         [Fact]
@@ -54,6 +64,20 @@ namespace ZenteRa.Tests
             _server.Client.DeleteUser("petr");
 
             Assert.DoesNotContain(_server.Client.SelectUsers(), u => u.Value<string>("login") == "petr");
+        }
+
+        [Fact]
+        public void NewPasswordLeavesTheClientAsItsMD5()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var client = new BaseDataClient("127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port, "token");
+
+            Task.Run(() => client.InsertUser("ivan", "pass", Permissions.Read, Permissions.Read, null));
+
+            using (var connection = listener.AcceptTcpClient())
+                Assert.Contains("&password=" + ApiManager.CalculateMD5Hash("pass") + "&", new StreamReader(connection.GetStream()).ReadLine());
+            listener.Stop();
         }
 
         [Fact]

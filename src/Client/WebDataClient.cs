@@ -1,8 +1,10 @@
 /*
  * Wraps a BaseDataClient behind IWebDataClient, pins every data call to the Data section and
- * reuses one login token across all instances in the process. The token lives in a static field.
- * Each constructor, under a lock, reads the token's expiry and fetches a new one only when the
- * token is absent or close to expiring, then builds its own BaseDataClient with it. Every other
+ * reuses one login token across the instances in the process that connect with the same server,
+ * domain, login and password. The token and those settings live in static fields. Each
+ * constructor, under a lock, reads the token's expiry and fetches a new one only when the token
+ * is absent, was got with other settings or is close to expiring, then builds its own
+ * BaseDataClient with it. Every other
  * member forwards straight to that client, so only the constructor touches the token. After
  * Dispose the client reference is null, and any later call fails with NullReferenceException.
  */
@@ -26,6 +28,11 @@ namespace ZenteRa.Lib.Client
         /// This field is shared by every instance and stays empty until the first constructor runs.
         /// </summary>
         private static string _token = string.Empty;
+
+        /// <summary>
+        /// The server, domain, login and password that the shared token was got with.
+        /// </summary>
+        private static string _tokenSettings = string.Empty;
 
         /// <summary>
         /// The lock makes the expiry check and the refresh one step, so constructors running at the
@@ -63,15 +70,19 @@ namespace ZenteRa.Lib.Client
                 JwtValidator validator = new JwtValidator(serializer, new UtcDateTimeProvider());
                 JwtDecoder decoder = new JwtDecoder(serializer, validator, new JwtBase64UrlEncoder());
 
-                // The token is refreshed when it is empty or when its exp in Unix seconds is less
-                // than the current timestamp plus 600, that is, when it expires within ten minutes
-                // or already has. For example, with now at 10000, an exp of 10500 is refreshed and
-                // an exp of 10700 is kept.
-                bool expiring = string.IsNullOrEmpty(_token)
-                    || decoder.DecodeToObject<Session>(_token, string.Empty, false).exp < Extensions.ConvertToUnixTimestamp(DateTime.Now) + 600d;
+                // The token is refreshed when it is empty, when it was got with other settings or
+                // when its exp in Unix seconds is less than the current UTC timestamp plus 600, that
+                // is, when it expires within ten minutes or already has. For example, with now at
+                // 10000, an exp of 10500 is refreshed and an exp of 10700 is kept.
+                string settings = string.Join("\n", server, domain, login, password);
+                bool expiring = string.IsNullOrEmpty(_token) || _tokenSettings != settings
+                    || decoder.DecodeToObject<Session>(_token, string.Empty, false).exp < Extensions.ConvertToUnixTimestamp(DateTime.UtcNow) + 600d;
                 // GetToken is static, so the refresh needs no existing client.
                 if (expiring)
+                {
                     _token = ApiManager.GetToken(server, domain, login, password);
+                    _tokenSettings = settings;
+                }
 
                 // Every instance gets its own client built with the current token. A later refresh
                 // does not reach clients already built with an older token.

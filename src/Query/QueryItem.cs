@@ -3,6 +3,7 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Converters;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Text;
 
@@ -156,7 +157,6 @@ namespace ZenteRa.Lib.Query
         private void _sql_AddColumn(string column)
         {
             string table_prefix = "o";
-            SQL_Property_info sql_prop = null;
 
             if (column == "id_object" || column == "id_parent" || column == "hash" || column == "type")
             {
@@ -168,6 +168,7 @@ namespace ZenteRa.Lib.Query
             for (var z = 0; z < props.Length; z++)
             {
                 var propname = props[z];
+                SQL_Property_info sql_prop = null;
 
                 if (propname != "id_object" && propname != "id_parent" && propname != "hash" && propname != "type")
                 {
@@ -235,7 +236,7 @@ namespace ZenteRa.Lib.Query
                     else if (item2.Propery != "id_object" && item2.Propery != "id_parent" && item2.Propery != "hash")
                     {
                         _sql_AddColumn(item2.Propery);
-                        items.Add(Sql_QuoteNameInText(item2.Propery) + ".value");
+                        items.Add(Sql_QuoteNameInText(item2.Propery) + "." + (_sql_columns[item2.Propery] == null ? GetLastSegment(item2.Propery) : "value"));
                     }
                     else
                     {
@@ -254,7 +255,7 @@ namespace ZenteRa.Lib.Query
                             {
                                 value = item2.Operand.ToString().Substring(1);
                                 _sql_AddColumn(value);
-                                items.Add(Sql_QuoteNameInText(value) + ".value");
+                                items.Add(Sql_QuoteNameInText(value) + "." + (_sql_columns[value] == null ? GetLastSegment(value) : "value"));
                             }
                             else
                             {
@@ -269,7 +270,7 @@ namespace ZenteRa.Lib.Query
                         }
                         else
                         {
-                            items.Add(string.Format("{0}", item2.Operand));
+                            items.Add(string.Format(CultureInfo.InvariantCulture, "{0}", item2.Operand));
                         }
                     }
 
