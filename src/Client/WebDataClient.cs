@@ -4,9 +4,9 @@
  * domain, login and password. The token and those settings live in static fields. Each
  * constructor, under a lock, reads the token's expiry and fetches a new one only when the token
  * is absent, was got with other settings or is close to expiring, then builds its own
- * BaseDataClient with it. Every other
- * member forwards straight to that client, so only the constructor touches the token. After
- * Dispose the client reference is null, and any later call fails with NullReferenceException.
+ * BaseDataClient with it. Every other member forwards straight to that client, so only the
+ * constructor touches the token. After Dispose the client reference is null, and any later call
+ * fails with NullReferenceException.
  */
 using JWT;
 using JWT.Serializers;
