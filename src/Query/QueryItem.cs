@@ -154,7 +154,7 @@ namespace ZenteRa.Lib.Query
         {
         }
 
-        private void _sql_AddColumn(string column)
+        private void Sql_AddColumn(string column)
         {
             string table_prefix = "o";
 
@@ -165,9 +165,9 @@ namespace ZenteRa.Lib.Query
 
             var props = column.Split('/');
 
-            for (var z = 0; z < props.Length; z++)
+            for (var i = 0; i < props.Length; i++)
             {
-                var propname = props[z];
+                var propname = props[i];
                 SQL_Property_info sql_prop = null;
 
                 if (propname != "id_object" && propname != "id_parent" && propname != "hash" && propname != "type")
@@ -219,42 +219,42 @@ namespace ZenteRa.Lib.Query
 
                 if (item.Type == ConditionType.Union)
                 {
-                    var item2 = item as ConditionUnion;
+                    var conditionUnion = item as ConditionUnion;
 
-                    items.Add(item2.Union.ToString());
+                    items.Add(conditionUnion.Union.ToString());
                     continue;
                 }
 
                 if (item.Type == ConditionType.Item)
                 {
-                    var item2 = item as ConditionItem;
+                    var conditionItem = item as ConditionItem;
 
-                    if (item2.Propery == "type")
+                    if (conditionItem.Propery == "type")
                     {
                         items.Add("t.name");
                     }
-                    else if (item2.Propery != "id_object" && item2.Propery != "id_parent" && item2.Propery != "hash")
+                    else if (conditionItem.Propery != "id_object" && conditionItem.Propery != "id_parent" && conditionItem.Propery != "hash")
                     {
-                        _sql_AddColumn(item2.Propery);
-                        items.Add(Sql_QuoteNameInText(item2.Propery) + "." + (_sql_columns[item2.Propery] == null ? GetLastSegment(item2.Propery) : "value"));
+                        Sql_AddColumn(conditionItem.Propery);
+                        items.Add(Sql_QuoteNameInText(conditionItem.Propery) + "." + (_sql_columns[conditionItem.Propery] == null ? GetLastSegment(conditionItem.Propery) : "value"));
                     }
                     else
                     {
-                        items.Add("o." + item2.Propery);
+                        items.Add("o." + conditionItem.Propery);
                     }
 
-                    items.Add(Sql_OperatorToString(item2.Operator));
+                    items.Add(Sql_OperatorToString(conditionItem.Operator));
 
-                    if (item2.Operand != null)
+                    if (conditionItem.Operand != null)
                     {
-                        if(item2.Operand.GetType() == typeof(System.String))
+                        if(conditionItem.Operand.GetType() == typeof(string))
                         {
-                            var value = item2.Operand.ToString();
+                            var value = conditionItem.Operand.ToString();
 
                             if (value.IndexOf('@') == 0)
                             {
-                                value = item2.Operand.ToString().Substring(1);
-                                _sql_AddColumn(value);
+                                value = conditionItem.Operand.ToString().Substring(1);
+                                Sql_AddColumn(value);
                                 items.Add(Sql_QuoteNameInText(value) + "." + (_sql_columns[value] == null ? GetLastSegment(value) : "value"));
                             }
                             else
@@ -264,13 +264,13 @@ namespace ZenteRa.Lib.Query
                                 items.Add("''" + value + "''");
                             }
                         }
-                        else if(item2.Operand.GetType() == typeof(System.DateTime))
+                        else if(conditionItem.Operand.GetType() == typeof(DateTime))
                         {
-                            items.Add("''" + ((DateTime)item2.Operand).ToString("yyyy-MM-dd HH:mm:ss") + "''");
+                            items.Add("''" + ((DateTime)conditionItem.Operand).ToString("yyyy-MM-dd HH:mm:ss") + "''");
                         }
                         else
                         {
-                            items.Add(string.Format(CultureInfo.InvariantCulture, "{0}", item2.Operand));
+                            items.Add(string.Format(CultureInfo.InvariantCulture, "{0}", conditionItem.Operand));
                         }
                     }
 
@@ -279,8 +279,8 @@ namespace ZenteRa.Lib.Query
 
                 if (item.Type == ConditionType.Collection)
                 {
-                    var item2 = item as ConditionCollection;
-                    var subcollection = Sql_AddConditionCollection(item2);
+                    var conditionCollection = item as ConditionCollection;
+                    var subcollection = Sql_AddConditionCollection(conditionCollection);
 
                     items.Add(subcollection);
 
@@ -376,17 +376,17 @@ namespace ZenteRa.Lib.Query
 
                 foreach (PropertyItem p in this.Properties)
                 {
-                    _sql_AddColumn(p.Name);
+                    Sql_AddColumn(p.Name);
                 }
 
                 foreach (string g in this.Groups)
                 {
-                    _sql_AddColumn(g);
+                    Sql_AddColumn(g);
                 }
 
                 foreach (OrderItem o in this.Orders)
                 {
-                    _sql_AddColumn(o.Property);
+                    Sql_AddColumn(o.Property);
                 }
 
                 string wherefilter = Sql_AddConditionCollection(this.Conditions);
@@ -395,15 +395,15 @@ namespace ZenteRa.Lib.Query
 
                 sql.AppendLine("/* Declaration **********************************************************************************/");
 
-                sql.AppendLine("SET @count = " + ((this.Count == 0 ? uint.MaxValue : this.Count)) + ";");
-                sql.AppendLine("SET @page = " + ((this.Count == 0 ? 0 : this.Page)) + ";");
+                sql.AppendLine("SET @count = " + (this.Count == 0 ? uint.MaxValue : this.Count) + ";");
+                sql.AppendLine("SET @page = " + (this.Count == 0 ? 0 : this.Page) + ";");
                 sql.AppendLine("SET @offset = @count * @page;");
                 sql.AppendLine("SET @valid = true;");
                 sql.AppendLine();
 
                 for (var i = 0; i < this.Places.Count; i++)
                 {
-                    sql.AppendLine("SET @o_hash_expression_" + (i + 1) + " := concat('^', (SELECT hash FROM " + maintable + "_object WHERE id_object = " + (this.Places[i].id_object) + "), '([a-zA-z0-9]{5}){" + (this.Places[i].LevelFrom) + "," + (this.Places[i].LevelTo) + "}$');");
+                    sql.AppendLine("SET @o_hash_expression_" + (i + 1) + " := concat('^', (SELECT hash FROM " + maintable + "_object WHERE id_object = " + this.Places[i].id_object + "), '([a-zA-z0-9]{5}){" + this.Places[i].LevelFrom + "," + this.Places[i].LevelTo + "}$');");
                 }
 
                 for (var i = 0; i < this.Types.Count; i++)
@@ -428,7 +428,7 @@ namespace ZenteRa.Lib.Query
 
                     var typename = (this.Types[i].Name ?? string.Empty).Replace("\\", "\\\\").Replace("'", "''");
 
-                    sql.AppendLine("SET @t_hash_expression_" + (i + 1) + " = concat('^', (SELECT hash FROM system_type WHERE name = '" + typename + "'), '([a-zA-z0-9]{5}){" + (lfrom) + "," + (lto) + "}$');");
+                    sql.AppendLine("SET @t_hash_expression_" + (i + 1) + " = concat('^', (SELECT hash FROM system_type WHERE name = '" + typename + "'), '([a-zA-z0-9]{5}){" + lfrom + "," + lto + "}$');");
                     sql.AppendLine("SELECT GROUP_CONCAT(id_type) INTO @types_" + (i + 1) + " FROM system_type WHERE hash REGEXP @t_hash_expression_" + (i + 1) + ";");
                 }
 
