@@ -189,7 +189,7 @@ namespace ZenteRa.Lib
         /// <returns></returns>
         public IEnumerable<uint> SelectObjectFields(Sections section, uint id_object)
         {
-            var result = (IEnumerable<JToken>)JArray.Parse(Request(_server, "SelectObjectFields", new Dictionary<string, object>
+            var result = JArray.Parse(Request(_server, "SelectObjectFields", new Dictionary<string, object>
             {
                 { "token", _token }, { "section", section }, { "id_object", id_object }, 
             }));
@@ -402,14 +402,14 @@ namespace ZenteRa.Lib
 
             byte[] buffer = RequestReport(_server, "Print", values, out filename);
 
-            string folder = System.IO.Path.GetFullPath(ZenteRa.Lib.KnownFolders.GetPath(ZenteRa.Lib.KnownFolder.Downloads));
-            string path = System.IO.Path.GetFullPath(System.IO.Path.Combine(folder, "report_" + filename));
+            string folder = Path.GetFullPath(KnownFolders.GetPath(KnownFolder.Downloads));
+            string path = Path.GetFullPath(Path.Combine(folder, "report_" + filename));
 
-            string folderPrefix = folder.TrimEnd(System.IO.Path.DirectorySeparatorChar, System.IO.Path.AltDirectorySeparatorChar) + System.IO.Path.DirectorySeparatorChar;
+            string folderPrefix = folder.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar) + Path.DirectorySeparatorChar;
             if (!path.StartsWith(folderPrefix, StringComparison.OrdinalIgnoreCase))
                 throw new LibException("Недопустимое имя файла отчёта!");
 
-            System.IO.File.WriteAllBytes(path, buffer);
+            File.WriteAllBytes(path, buffer);
 
             Process.Start(new ProcessStartInfo(path) { UseShellExecute = true });
         }
@@ -675,8 +675,6 @@ namespace ZenteRa.Lib
                 HttpWebResponse response = (HttpWebResponse)webrequest.GetResponse();
 
                 Stream stream = response.GetResponseStream();
-
-                string contentDisposition = response.Headers["content-disposition"];
 
                 using (BinaryReader reader = new BinaryReader(stream))
                 {
