@@ -18,7 +18,7 @@ namespace ZenteRa.Lib.Base
         string GetToken(string domain, string login, string password);
         string GetLogin(string token);
         SearchResult<T> Search<T>(string token, QueryItem query);
-        string GetPrintUrl(string token, string name, Dictionary<string, dynamic> v);
+        string GetPrintUrl(string token, string name, Dictionary<string, dynamic> values);
         T GetValue<T>(string token, Sections section, uint id_object, string property);
         /// <summary>
         /// Unlike GetValue, which reads one property, this reads a set of properties into a single

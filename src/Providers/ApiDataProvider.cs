@@ -85,11 +85,11 @@ namespace ZenteRa.Lib.Providers
             }
         }
 
-        public string GetPrintUrl(string token, string name, Dictionary<string, dynamic> v)
+        public string GetPrintUrl(string token, string name, Dictionary<string, dynamic> values)
         {
             Open(token, Sections.Data, Permissions.Read).Dispose();
 
-            return Encode(new Dictionary<string, object> { { "token", token }, { "name", name }, { "values", v } });
+            return Encode(new Dictionary<string, object> { { "token", token }, { "name", name }, { "values", values } });
         }
 
         /// <summary>
